@@ -74,12 +74,12 @@ internal static class Program {
     [STAThread]
     static int Main(string[] args) {
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
-        // Returns 0 when the computed install root passes its own exact-match check, 2 otherwise.
-        if(args.Length==1 && args[0]=="--self-test") return ProductPaths.IsExactInstallRoot(ProductPaths.InstallRoot())?0:2;
+        // Returns 0 when this executable runs from the exact install root, 2 otherwise.
+        if(args.Length==1 && args[0]=="--self-test") return ProductPaths.IsExactInstallRoot(Path.GetDirectoryName(Application.ExecutablePath))?0:2;
         if(args.Length==2 && args[0]=="--snapshot") {
             // Renders the form off-screen to an image file at the given path; returns 3 on any
             // failure.
-            try { using(var f=new UninstallForm()){ f.ShowInTaskbar=false; f.StartPosition=FormStartPosition.Manual; f.Location=new Point(-30000,-30000); f.Show(); Application.DoEvents(); using(var bitmap=new Bitmap(f.Width,f.Height)){ f.DrawToBitmap(bitmap,new Rectangle(0,0,bitmap.Width,bitmap.Height)); bitmap.Save(args[1]); } f.Close(); } return 0; } catch { return 3; }
+            try { using(var f=new UninstallForm()){ f.ShowInTaskbar=false; f.StartPosition=FormStartPosition.Manual; f.Location=new Point(-30000,-30000); f.Show(); Application.DoEvents(); using(var bitmap=new Bitmap(f.Width,f.Height)){ f.DrawToBitmap(bitmap,new Rectangle(0,0,bitmap.Width,bitmap.Height)); FormSnapshot.DrawChildren(f,bitmap); bitmap.Save(args[1]); } f.Close(); } return 0; } catch { return 3; }
         }
         // A missing or non-numeric process id leaves parentId at 0; the wait on it then fails and
         // is skipped.

@@ -99,6 +99,7 @@ namespace GalraVan
                     using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(form.Width, form.Height))
                     {
                         form.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height));
+                        FormSnapshot.DrawChildren(form, bitmap);
                         bitmap.Save(args[2]);
                     }
                     form.Close();

@@ -111,6 +111,7 @@ namespace ObneVio
                 using (var bmp = new Bitmap(form.Width, form.Height))
                 {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    FormSnapshot.DrawChildren(form, bmp);
                     bmp.Save(args[1], ImageFormat.Png);
                 }
                 form.Close();
@@ -135,6 +136,7 @@ namespace ObneVio
                 using (var bmp = new Bitmap(form.Width, form.Height))
                 {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    FormSnapshot.DrawChildren(form, bmp);
                     bmp.Save(args[1], ImageFormat.Png);
                 }
                 form.Close();
@@ -163,6 +165,7 @@ namespace ObneVio
                 using (var bmp = new Bitmap(form.Width, form.Height))
                 {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    FormSnapshot.DrawChildren(form, bmp);
                     bmp.Save(args[1], ImageFormat.Png);
                 }
                 form.Close();
@@ -179,6 +182,7 @@ namespace ObneVio
                 using (var bmp = new Bitmap(form.Width, form.Height))
                 {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    FormSnapshot.DrawChildren(form, bmp);
                     bmp.Save(args[1], ImageFormat.Png);
                 }
                 form.Close();
@@ -195,6 +199,7 @@ namespace ObneVio
                 using (var bmp = new Bitmap(form.Width, form.Height))
                 {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    FormSnapshot.DrawChildren(form, bmp);
                     bmp.Save(args[1], ImageFormat.Png);
                 }
                 form.Close();
@@ -215,6 +220,7 @@ namespace ObneVio
                 using (var bmp = new Bitmap(form.Width, form.Height))
                 {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    FormSnapshot.DrawChildren(form, bmp);
                     bmp.Save(args[1], ImageFormat.Png);
                 }
                 form.Close();
@@ -268,6 +274,7 @@ namespace ObneVio
                 using (var bmp = new Bitmap(form.Width, form.Height))
                 {
                     form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    FormSnapshot.DrawChildren(form, bmp);
                     bmp.Save(args[2], ImageFormat.Png);
                 }
                 form.Close();
