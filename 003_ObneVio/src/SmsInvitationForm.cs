@@ -760,10 +760,10 @@ namespace ObneVio
         {
             recipients.Clear();
             markedRecipientIds.Clear();
-            SmsRecipient first = NewRecipient("Тест Еден", "+38970111111", "СКОПЈЕ");
-            SmsRecipient second = NewRecipient("Тест Два", "+38970222222", "БИТОЛА");
-            SmsRecipient third = NewRecipient("Тест Три", "+38970333333", "ШТИП");
-            recipients.Add(first); recipients.Add(second); recipients.Add(third);
+            // Each is added before the next is made, since NewRecipient numbers from the list.
+            SmsRecipient first = NewRecipient("Тест Еден", "+38970111111", "СКОПЈЕ"); recipients.Add(first);
+            SmsRecipient second = NewRecipient("Тест Два", "+38970222222", "БИТОЛА"); recipients.Add(second);
+            SmsRecipient third = NewRecipient("Тест Три", "+38970333333", "ШТИП"); recipients.Add(third);
             RecalculateStatuses(); PopulateCityFilter(AllCities);
             markedRecipientIds.Add(first.Id); markedRecipientIds.Add(second.Id); RefreshGrid();
 
