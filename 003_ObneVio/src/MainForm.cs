@@ -28,6 +28,8 @@ namespace ObneVio {
         private readonly Button smsButton = new RoundedButton();
         private string subject = "Покана за {настан}", body = "Почитувани {име_презиме},\r\n\r\nВе покануваме на {настан}.\r\n\r\nОтворете ја анкетата:\r\n{линк}";
         private bool html, includeLink = true;
+        /// <summary>Rows of the last send that were passed over for want of an e-mail address.</summary>
+        private int skipped;
         private readonly object engineLock = new object();
         private Process engine;
 
@@ -156,7 +158,7 @@ namespace ObneVio {
             using (OpenFileDialog dialog = new OpenFileDialog { Filter = "Excel (*.xlsx)|*.xlsx" }) {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 try {
-                    FillRecipients(await RunEngine("email-import " + Quote(dialog.FileName) + " --sheet \"\"", null));
+                    FillRecipients(await ImportRecipients(dialog.FileName));
                     statusLabel.Text = "Вчитани примачи: " + grid.Rows.Count;
                 } catch (Exception error) {
                     MessageBox.Show(this, error.Message, "Excel", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -164,7 +166,10 @@ namespace ObneVio {
             }
         }
 
-        private static string Quote(string value) { return "\"" + (value ?? "").Replace("\"", "'") + "\""; }
+        /// <summary>The name and e-mail rows of the workbook's first sheet, read by the engine.</summary>
+        private Task<Dictionary<string, object>> ImportRecipients(string path) {
+            return RunEngine("email-import " + SmsInvitationForm.Quote(path) + " --sheet \"\"", null);
+        }
 
         private void FillRecipients(Dictionary<string, object> result) {
             grid.Rows.Clear();
@@ -175,7 +180,7 @@ namespace ObneVio {
         }
 
         public bool TableSelfTest(string path) {
-            FillRecipients(RunEngine("email-import " + Quote(path) + " --sheet \"\"", null).GetAwaiter().GetResult());
+            FillRecipients(ImportRecipients(path).GetAwaiter().GetResult());
             return grid.Rows.Count > 0;
         }
 
@@ -183,7 +188,7 @@ namespace ObneVio {
             Cursor = Cursors.WaitCursor;
             try {
                 int sent = SendInvitations(test);
-                statusLabel.Text = test ? "Тест пораката е испратена." : "Испратени покани: " + sent;
+                statusLabel.Text = test ? "Тест пораката е испратена." : "Испратени покани: " + sent + ", прескокнати редови без e-mail адреса: " + skipped;
             } catch (Exception error) {
                 statusLabel.Text = error.Message;
                 MessageBox.Show(this, error.Message, "E-mail", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -211,17 +216,24 @@ namespace ObneVio {
                 if (allowed <= 0) throw new Exception("Пробниот лимит од " + TrialManager.EmailLimit + " e-mail пораки е искористен.");
             }
             if (test) {
-                Send(chosen, chosen.Email, chosen.Email);
+                using (SmtpClient client = Client(chosen)) Send(client, chosen, chosen.Email, chosen.Email);
                 return 1;
             }
             if (grid.Rows.Count == 0) throw new Exception("Вчитајте примачи од Excel.");
             List<EmailAccount> order = new List<EmailAccount> { chosen };
             foreach (EmailAccount account in accountBox.Items) if (account != chosen) order.Add(account);
             int sent = 0, row = 0;
+            skipped = 0;
             try {
                 foreach (EmailAccount account in order) {
-                    for (int used = 0; used < account.Limit && row < grid.Rows.Count && sent < allowed; used++, row++, sent++)
-                        Send(account, Convert.ToString(grid.Rows[row].Cells[0].Value), Convert.ToString(grid.Rows[row].Cells[1].Value));
+                    if (row >= grid.Rows.Count || sent >= allowed) break;
+                    using (SmtpClient client = Client(account))
+                        for (int used = 0; used < account.Limit && row < grid.Rows.Count && sent < allowed; row++) {
+                            string address = Convert.ToString(grid.Rows[row].Cells[1].Value);
+                            if (!Usable(address)) { skipped++; continue; }
+                            Send(client, account, Convert.ToString(grid.Rows[row].Cells[0].Value), address);
+                            used++; sent++;
+                        }
                 }
             } finally {
                 if (license.IsTrial) TrialManager.AddEmailSent(sent);
@@ -229,23 +241,33 @@ namespace ObneVio {
             return sent;
         }
 
-        private void Send(EmailAccount account, string name, string address) {
+        /// <summary>Whether the cell holds an e-mail address that a message can be sent to.</summary>
+        private static bool Usable(string address) {
+            try { return new MailAddress(address).Address.Length > 0; } catch (FormatException) { return false; } catch (ArgumentException) { return false; }
+        }
+
+        /// <summary>The provider's SMTP server with the account's login, one for all of its messages.</summary>
+        private static SmtpClient Client(EmailAccount account) {
+            SmtpClient client = new SmtpClient(account.Provider == "brevo" ? "smtp-relay.brevo.com" : "smtp.gmail.com", 587);
+            client.EnableSsl = true;
+            client.Credentials = new NetworkCredential(account.Login, account.Password);
+            // The standard mailSettings of the program's .config may point delivery at a pickup
+            // folder; Mono's SmtpClient does not read that section itself.
+            SmtpSection settings = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+            if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory) {
+                client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                client.PickupDirectoryLocation = settings.SpecifiedPickupDirectory.PickupDirectoryLocation;
+                client.EnableSsl = false;
+            }
+            return client;
+        }
+
+        private void Send(SmtpClient client, EmailAccount account, string name, string address) {
             string link = includeLink ? linkBox.Text.Trim() : "";
             Func<string, string> render = text => text.Replace("{настан}", eventBox.Text.Trim()).Replace("{име_презиме}", name).Replace("{линк}", link);
-            using (MailMessage mail = new MailMessage(new MailAddress(account.Email), new MailAddress(address, name)))
-            using (SmtpClient client = new SmtpClient(account.Provider == "brevo" ? "smtp-relay.brevo.com" : "smtp.gmail.com", 587)) {
+            using (MailMessage mail = new MailMessage(new MailAddress(account.Email), new MailAddress(address, name))) {
                 mail.Subject = render(subject); mail.Body = render(body); mail.IsBodyHtml = html;
                 mail.SubjectEncoding = Encoding.UTF8; mail.BodyEncoding = Encoding.UTF8;
-                client.EnableSsl = true;
-                client.Credentials = new NetworkCredential(account.Login, account.Password);
-                // The standard mailSettings of the program's .config may point delivery at a
-                // pickup folder; Mono's SmtpClient does not read that section itself.
-                SmtpSection settings = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
-                if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory) {
-                    client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
-                    client.PickupDirectoryLocation = settings.SpecifiedPickupDirectory.PickupDirectoryLocation;
-                    client.EnableSsl = false;
-                }
                 client.Send(mail);
             }
         }

@@ -340,7 +340,7 @@ namespace ObneVio
         /// Wraps a value for the engine command line. Embedded double quotes become single quotes
         /// so a path or sheet name cannot end the quoted argument early. Null becomes "".
         /// </summary>
-        static string Quote(string value) { return "\"" + (value ?? "").Replace("\"", "'") + "\""; }
+        internal static string Quote(string value) { return "\"" + (value ?? "").Replace("\"", "'") + "\""; }
 
         async void ChooseExcel(object sender, EventArgs e)
         {

@@ -113,15 +113,13 @@ namespace ObneVio {
                         && (int)usage["distinct_recipients"] == 2 && (int)usage["segments"] == 2;
                 }
                 case "register": {
-                    using (RegistryKey key = Registry.CurrentUser.CreateSubKey(TorriLiaKey)) key.SetValue("DisplayName", "Galsavio Connect");
+                    using (RegistryKey key = Registry.CurrentUser.CreateSubKey(TorriLia.ProductPaths.RegistryKey)) key.SetValue("DisplayName", "Galsavio Connect");
                     return true;
                 }
                 case "registered":
-                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(TorriLiaKey)) return key != null;
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(TorriLia.ProductPaths.RegistryKey)) return key != null;
             }
             return false;
         }
-
-        private const string TorriLiaKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GalsavioDesignStudio";
     }
 }
