@@ -100,6 +100,7 @@ H=$T/app/Harness.exe
 for rule in trial-start trial-expired trial-clock-back trial-email-limits trial-sms-cap; do
     fresh; check "$rule" mono "$H" $rule
 done
+fresh; check "an updated e-mail account stays selected" mono "$H" accounts-update
 printf '<?xml version="1.0"?>\n<configuration><system.net><mailSettings><smtp deliveryMethod="SpecifiedPickupDirectory"><specifiedPickupDirectory pickupDirectoryLocation="%s"/></smtp></mailSettings></system.net></configuration>\n' "$T/mail" >"$H.config"
 fresh; mkdir -p "$T/mail"
 check "e-mail test and invitations land in the pickup folder, rendered" eval 'mono "$H" email "$T/guests.xlsx" && python3 tests/mail.py "$T/mail"'

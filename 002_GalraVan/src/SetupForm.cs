@@ -209,7 +209,8 @@ namespace GalraVan
         private void ShowStep()
         {
             // Clearing first means each page builder starts from an empty panel; page controls are
-            // never reused between renders.
+            // never reused between renders, so they are disposed with the fonts they were given.
+            for (int i = content.Controls.Count - 1; i >= 0; i--) { Control old = content.Controls[i]; Font font = old.Font; old.Dispose(); if (font != content.Font) font.Dispose(); }
             content.Controls.Clear();
             // The visible counter differs from step: the SMS path shows step+1 of 5, the basic
             // path shows 1, 2, then 3 for the finish page (step 4), and upgrade mode shows step-1

@@ -81,11 +81,15 @@ namespace ObneVio {
         }
 
         private void RefreshGrid() {
+            string keep = SelectedKey;
             grid.Rows.Clear();
             foreach (EmailAccount account in accounts) {
                 int row = grid.Rows.Add(account.ProviderName, account.Email, account.Provider == "brevo" ? account.Login : "—", Math.Min(100000, Math.Max(1, account.Limit)), "Зачуван");
                 grid.Rows[row].Tag = account;
             }
+            // Refilling selects the first row; the account being edited is selected again, so the
+            // grid, the fields and SelectedKey stay on it.
+            foreach (DataGridViewRow row in grid.Rows) if (((EmailAccount)row.Tag).Key == keep) grid.CurrentCell = row.Cells[0];
         }
 
         private void LoadSelected() {

@@ -1073,6 +1073,9 @@ namespace ObneVio
                 // into a reported stop.
                 stopRequested = false;
                 SetBusy(true, "Автоматското SMS испраќање е во тек. Не го откачувајте USB кабелот...");
+                // The message fields stay read-only until the send ends, so the statuses and the
+                // usage below render the same text that was sent.
+                organizerBox.ReadOnly = eventBox.ReadOnly = detailsBox.ReadOnly = templateBox.ReadOnly = true;
                 // The delay is clamped again to the 5..60 range of delayBox.
                 Dictionary<string, object> result = await runEngine("sms-send-file " + Quote(temporary) + " --delay " + Math.Max(5, Math.Min(60, delay)), null);
                 ArrayList results = result["results"] as ArrayList;
@@ -1102,7 +1105,7 @@ namespace ObneVio
                 MessageBox.Show(this, "Испраќањето е завршено.\r\nИспратени: " + sent + "\r\nГрешки: " + failed + "\r\n\r\nЕвиденција: " + log, "SMS испраќање", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception error) { if (stopRequested) statusLabel.Text = "Испраќањето е прекинато по барање."; else ShowError(error); }
-            finally { try { if (File.Exists(temporary)) File.Delete(temporary); } catch { } SetBusy(false, null); }
+            finally { try { if (File.Exists(temporary)) File.Delete(temporary); } catch { } organizerBox.ReadOnly = eventBox.ReadOnly = detailsBox.ReadOnly = templateBox.ReadOnly = false; SetBusy(false, null); }
         }
 
         void StopSending(object sender, EventArgs e)

@@ -1,5 +1,6 @@
-// Test helper: runs the main program's trial rules, e-mail sending and engine runner, which no
-// switch of the program reaches alone. Exit 0 when the case holds, 1 when not, 2 when it throws.
+// Test helper: runs the main program's trial rules, accounts dialog, e-mail sending and engine
+// runner, which no switch of the program reaches alone. Exit 0 when the case holds, 1 when not, 2
+// when it throws.
 using System;
 using System.Collections;
 using System.Linq;
@@ -95,6 +96,20 @@ namespace ObneVio {
                     Shift(-8, 0);
                     MainForm form = MailForm(a[1]);
                     return Throws(() => form.SendInvitations(true)) && Throws(() => form.SendInvitations(false)) && TrialManager.Current().EmailSent == 0;
+                }
+                case "accounts-update": {
+                    CredentialStore.SaveAccounts(new List<EmailAccount> {
+                        new EmailAccount { Email = "first@example.org", Password = "abcd efgh ijkl mnop" },
+                        new EmailAccount { Email = "second@example.org", Password = "qrst uvwx yzab cdef" }
+                    });
+                    EmailAccountsDialog dialog = new EmailAccountsDialog("gmail", "", "", "");
+                    dialog.Show(); Application.DoEvents();
+                    DataGridView grid = (DataGridView)typeof(EmailAccountsDialog).GetField("grid", Hidden).GetValue(dialog);
+                    grid.CurrentCell = grid.Rows[1].Cells[0];
+                    ((NumericUpDown)typeof(EmailAccountsDialog).GetField("limitBox", Hidden).GetValue(dialog)).Value = 7;
+                    dialog.Controls.OfType<Button>().First(b => b.Text == "Додај / ажурирај").PerformClick();
+                    return dialog.SelectedKey == "gmail|second@example.org" && ((EmailAccount)grid.SelectedRows[0].Tag).Key == dialog.SelectedKey
+                        && CredentialStore.LoadAccounts()[1].Limit == 7;
                 }
                 case "engine": {
                     MainForm form = new MainForm();
