@@ -5,9 +5,9 @@ cd "$(dirname "$0")/.." || exit 1
 if [ -z "$DISPLAY" ]; then exec xvfb-run -a -s "-screen 0 1400x1000x24" bash "$0" "$@"; fi
 export MONO_IOMAP=all
 ROOT=$PWD
-dotnet build 002_GalraVan/GalraVan.csproj -c Release -nologo -v q || exit 1
+dotnet build GalraVan/GalraVan.csproj -c Release -nologo -v q || exit 1
 dotnet build tests/harness/Harness.csproj -c Release -nologo -v q || exit 1
-B1=$ROOT/001_TorriLia/bin/Release B2=$ROOT/002_GalraVan/bin/Release B3=$ROOT/003_ObneVio/bin/Release
+B1=$ROOT/TorriLia/bin/Release B2=$ROOT/GalraVan/bin/Release B3=$ROOT/ObneVio/bin/Release
 T=$(mktemp -d) pass=0 fail=0 n=0
 trap 'rm -rf "$T"' EXIT
 python3 tests/xlsx.py "$T/guests.xlsx"
@@ -45,7 +45,7 @@ phone() {
 }
 install() { mono "$B2/GalraVan.exe" --extract-test "$1" && cp "$ROOT/tests/harness/bin/Release/Harness.exe" "$1/"; }
 
-echo "== uninstaller (001_TorriLia)"
+echo "== uninstaller (TorriLia)"
 fresh
 check "--self-test refuses away from the install root" code 2 mono "$B1/TelvaNo.exe" --self-test
 mkdir -p "$INSTALL" && cp "$B1/TelvaNo.exe" "$INSTALL/"
@@ -56,7 +56,7 @@ mkdir -p "$DATA" && touch "$DATA/license.key" && mono "$ROOT/tests/harness/bin/R
 removed() { answer "Деинсталацијата е завршена" mono "$INSTALL/TelvaNo.exe" --remove "$INSTALL" 1 0 && [ ! -d "$INSTALL" ] && [ ! -d "$DATA" ] && code 1 mono "$ROOT/tests/harness/bin/Release/Harness.exe" registered; }
 check "--remove deletes the install root, its registry key and the data" removed
 
-echo "== setup wizard (002_GalraVan)"
+echo "== setup wizard (GalraVan)"
 fresh
 check "--self-test finds the whole payload" code 0 mono "$B2/GalraVan.exe" --self-test
 check "--registry-self-test" code 0 mono "$B2/GalraVan.exe" --registry-self-test
@@ -70,7 +70,7 @@ check "wizard --snapshot saves a picture" png "$T/setup.png" mono "$B2/GalraVan.
 mkdir -p "$DATA" && touch "$DATA/trial.used"
 check "a used trial blocks a new installation" code 30 answer "Пробната верзија е веќе искористена" mono "$B2/GalraVan.exe"
 
-echo "== main program (003_ObneVio)"
+echo "== main program (ObneVio)"
 fresh
 G=$B3/GalsaNix.exe
 check "--smoke-test extracts the engine" code 0 mono "$G" --smoke-test
