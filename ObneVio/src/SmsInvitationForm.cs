@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -166,7 +168,7 @@ namespace ObneVio
             statusLabel.AutoSize = true; statusLabel.ForeColor = Purple; statusLabel.Margin = new Padding(4, 5, 4, 2); bottom.Controls.Add(statusLabel, 0, 2);
             LinkLabel foot = new LinkLabel();
             foot.Text = "GalsaNix  ·  vendor.example ↗"; foot.AutoSize = true; foot.LinkColor = Purple; foot.Font = BrandResources.Font(8.5F, FontStyle.Bold); foot.Margin = new Padding(4, 3, 4, 2);
-            foot.LinkClicked += delegate { System.Diagnostics.Process.Start("https://www.vendor.example/"); }; bottom.Controls.Add(foot, 0, 3);
+            foot.LinkClicked += delegate { Process.Start("https://www.vendor.example/"); }; bottom.Controls.Add(foot, 0, 3);
             root.Controls.Add(bottom, 0, 4);
         }
 
@@ -204,8 +206,8 @@ namespace ObneVio
             monthlyLimitLabel.ForeColor = Color.FromArgb(139, 74, 20); monthlyLimitLabel.Margin = new Padding(3, 2, 3, 4);
             inner.Controls.Add(monthlyLimitLabel, 0, 11);
             StyleMultiline(previewBox); previewBox.ReadOnly = true; previewBox.BackColor = Paper; inner.Controls.Add(previewBox, 0, 12);
-            organizerBox.TextChanged += new EventHandler(TemplateChanged); eventBox.TextChanged += new EventHandler(TemplateChanged);
-            detailsBox.TextChanged += new EventHandler(TemplateChanged); templateBox.TextChanged += new EventHandler(TemplateChanged);
+            organizerBox.TextChanged += TemplateChanged; eventBox.TextChanged += TemplateChanged;
+            detailsBox.TextChanged += TemplateChanged; templateBox.TextChanged += TemplateChanged;
             panel.Controls.Add(inner);
         }
 
@@ -293,10 +295,10 @@ namespace ObneVio
             // dirty makes CellValueChanged fire on the click itself, so the marked-id set updates
             // at once.
             grid.CurrentCellDirtyStateChanged += delegate { if (grid.IsCurrentCellDirty) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
-            grid.CellValueChanged += new DataGridViewCellEventHandler(GridCellValueChanged);
+            grid.CellValueChanged += GridCellValueChanged;
             // A double-click anywhere, including the header, opens the editor for whichever row is
             // selected. The editor does nothing when no row is selected.
-            grid.SelectionChanged += new EventHandler(delegate { ShowPreview(); }); grid.CellDoubleClick += new DataGridViewCellEventHandler(delegate { EditRecipient(this, EventArgs.Empty); }); inner.Controls.Add(grid, 0, 2);
+            grid.SelectionChanged += delegate { ShowPreview(); }; grid.CellDoubleClick += delegate { EditRecipient(this, EventArgs.Empty); }; inner.Controls.Add(grid, 0, 2);
 
             FlowLayoutPanel simpleActions = new FlowLayoutPanel();
             simpleActions.AutoSize = true;
@@ -395,12 +397,12 @@ namespace ObneVio
             // Entries that are not JSON objects are skipped silently instead of failing the whole
             // import.
             if (items != null) foreach (object item in items) { Dictionary<string, object> map = item as Dictionary<string, object>; if (map != null) recipients.Add(SmsRecipient.FromDictionary(map)); }
-            object storedSheet;
+            object reportedSheet;
             // The engine may report the sheet it actually read. The combo box is moved to that
             // sheet only if the name is in the list.
-            if (result.TryGetValue("sheet", out storedSheet) && storedSheet != null)
+            if (result.TryGetValue("sheet", out reportedSheet) && reportedSheet != null)
             {
-                int sheetIndex = sheetBox.Items.IndexOf(storedSheet.ToString());
+                int sheetIndex = sheetBox.Items.IndexOf(reportedSheet.ToString());
                 if (sheetIndex >= 0) sheetBox.SelectedIndex = sheetIndex;
             }
             // Statuses first, because the grid colours and counts read them. The city filter is
@@ -553,7 +555,7 @@ namespace ObneVio
         /// </summary>
         static void SetName(SmsRecipient recipient, string fullName)
         {
-            string[] parts = System.Text.RegularExpressions.Regex.Split(fullName.Trim(), "\\s+");
+            string[] parts = Regex.Split(fullName.Trim(), "\\s+");
             recipient.FullName = fullName.Trim();
             recipient.FirstName = parts.Length == 0 ? "" : parts[0];
             recipient.LastName = parts.Length <= 1 ? "" : string.Join(" ", parts.Skip(1).ToArray());
@@ -577,7 +579,7 @@ namespace ObneVio
                 if (item.Phone == "") { item.Status = Invalid; continue; }
                 // Example: +38970123456 passes. +38923123456, a number starting +3892, or any
                 // foreign number is marked as not a +389 mobile.
-                if (!System.Text.RegularExpressions.Regex.IsMatch(item.Phone, "^\\+3897\\d{7}$")) { item.Status = International; continue; }
+                if (!Regex.IsMatch(item.Phone, "^\\+3897\\d{7}$")) { item.Status = International; continue; }
                 if (seen.Contains(item.Phone)) { item.Status = Duplicate; continue; }
                 item.Status = Ready; seen.Add(item.Phone);
             }
@@ -637,8 +639,8 @@ namespace ObneVio
         static bool PhoneMatchesSearch(SmsRecipient recipient, string query)
         {
             if (ContainsSearch(recipient.Phone, query) || ContainsSearch(recipient.RawPhone, query)) return true;
-            string digits = System.Text.RegularExpressions.Regex.Replace((recipient.Phone ?? "") + " " + (recipient.RawPhone ?? ""), "\\D", "");
-            string queryDigits = System.Text.RegularExpressions.Regex.Replace(query ?? "", "\\D", "");
+            string digits = Regex.Replace((recipient.Phone ?? "") + " " + (recipient.RawPhone ?? ""), "\\D", "");
+            string queryDigits = Regex.Replace(query ?? "", "\\D", "");
             if (queryDigits.StartsWith("0")) queryDigits = "389" + queryDigits.Substring(1);
             // A query with no digits, such as letters only, can match through the substring check
             // above but never through digits.
@@ -704,9 +706,8 @@ namespace ObneVio
         /// </summary>
         void RefreshGrid(int selectId = -1)
         {
-            int selected = selectId;
             SmsRecipient current = SelectedRecipient();
-            if (selected < 0 && current != null) selected = current.Id;
+            if (selectId < 0 && current != null) selectId = current.Id;
             // Rows.Add with a checkbox value counts as a value change. The flag keeps
             // GridCellValueChanged from rewriting the marked set while the rows are refilled.
             refreshingGrid = true;
@@ -733,7 +734,7 @@ namespace ObneVio
                 foreach (DataGridViewRow row in grid.Rows)
                 {
                     int id;
-                    if (int.TryParse(Convert.ToString(row.Cells["id"].Value), out id) && id == selected) { row.Selected = true; break; }
+                    if (int.TryParse(Convert.ToString(row.Cells["id"].Value), out id) && id == selectId) { row.Selected = true; break; }
                 }
                 // The counts cover only the visible rows, while the second total is the whole
                 // list.
@@ -884,13 +885,13 @@ namespace ObneVio
                     || !result.TryGetValue("segments", out segmentsValue)) return;
                 int recipientsCount = Convert.ToInt32(recipientsValue);
                 int segmentsCount = Convert.ToInt32(segmentsValue);
-                string remainingText = "Месечно: " + recipientsCount.ToString("N0") + "/1.000 различни броеви  ·  " + segmentsCount.ToString("N0") + "/5.000 SMS";
+                string usageText = "Месечно: " + recipientsCount.ToString("N0") + "/1.000 различни броеви  ·  " + segmentsCount.ToString("N0") + "/5.000 SMS";
                 if (trialLimited)
                 {
                     TrialStatus trial = TrialManager.Current();
-                    monthlyLimitLabel.Text = "Пробен период: " + trial.SmsSegments + "/100 SMS  ·  преостануваат " + trial.SmsRemaining + "  ·  " + remainingText;
+                    monthlyLimitLabel.Text = "Пробен период: " + trial.SmsSegments + "/" + TrialManager.SmsLimit + " SMS  ·  преостануваат " + trial.SmsRemaining + "  ·  " + usageText;
                 }
-                else monthlyLimitLabel.Text = remainingText + "  ·  автоматско запирање на лимитот";
+                else monthlyLimitLabel.Text = usageText + "  ·  автоматско запирање на лимитот";
             }
             catch { monthlyLimitLabel.Text = "Месечен лимит: максимум 1.000 различни броеви и 5.000 SMS  ·  автоматско запирање"; }
         }
@@ -915,8 +916,8 @@ namespace ObneVio
             // one blank line. Example: an empty {детали} line leaves no gap wider than one blank
             // line. The result is trimmed, so the counts and the sent text measure the same
             // string.
-            message = System.Text.RegularExpressions.Regex.Replace(message, "[ \\t]+\\r?\\n", "\r\n");
-            message = System.Text.RegularExpressions.Regex.Replace(message, "(\\r?\\n){3,}", "\r\n\r\n");
+            message = Regex.Replace(message, "[ \\t]+\\r?\\n", "\r\n");
+            message = Regex.Replace(message, "(\\r?\\n){3,}", "\r\n\r\n");
             return message.Trim();
         }
 
@@ -928,7 +929,7 @@ namespace ObneVio
             HashSet<string> allowed = new HashSet<string>(new string[] { "име", "презиме", "име_презиме", "организатор", "настан", "детали", "телефон", "град" });
             // Any {...} in the template must be a known field, so a typo is rejected instead of
             // being sent literally.
-            foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(templateBox.Text, "\\{([^{}]+)\\}"))
+            foreach (Match match in Regex.Matches(templateBox.Text, "\\{([^{}]+)\\}"))
             {
                 if (!allowed.Contains(match.Groups[1].Value)) throw new Exception("Непознато поле во пораката: " + match.Value);
             }
@@ -964,10 +965,10 @@ namespace ObneVio
         static string NormalizePhone(string raw)
         {
             string value = (raw ?? "").Trim();
-            string[] parts = System.Text.RegularExpressions.Regex.Split(value, "[,;\\r\\n]");
+            string[] parts = Regex.Split(value, "[,;\\r\\n]");
             value = parts.Length == 0 ? "" : parts[0].Trim();
             bool plus = value.StartsWith("+");
-            string digits = System.Text.RegularExpressions.Regex.Replace(value, "\\D", "");
+            string digits = Regex.Replace(value, "\\D", "");
             if (digits == "") return "";
             // A 00 international prefix is treated as +. Example: "0038970123456" gives
             // "+38970123456".
@@ -977,7 +978,7 @@ namespace ObneVio
             else if (digits.StartsWith("0")) normalized = "+389" + digits.Substring(1);
             else if (digits.Length == 8 && digits.StartsWith("7")) normalized = "+389" + digits;
             else normalized = "+" + digits;
-            int totalDigits = System.Text.RegularExpressions.Regex.Replace(normalized, "\\D", "").Length;
+            int totalDigits = Regex.Replace(normalized, "\\D", "").Length;
             // 15 is the E.164 maximum digit count.
             return totalDigits >= 8 && totalDigits <= 15 ? normalized : "";
         }
