@@ -18,8 +18,8 @@ namespace GalraVan
         private static int Main(string[] args)
         {
             // Visual styles must be enabled before any form is created.
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             if (args.Length == 0 && Payload.TrialInstallBlocked())
             {
                 MessageBox.Show("Пробната верзија на Galsavio Connect веќе била инсталирана на овој компјутер и не може да се инсталира повторно.\r\n\r\nАко сте купиле лиценца, отворете ја постојната програма и изберете „Купи / активирај лиценца“.",
@@ -69,10 +69,10 @@ namespace GalraVan
                 // from step 0 runs instead; both branches exit 0 whatever the user did.
                 if (!File.Exists(Payload.MainAppPath(Payload.DefaultInstallRoot())))
                 {
-                    System.Windows.Forms.MessageBox.Show("Прво инсталирајте ја Windows апликацијата.", "Galsavio Connect", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
-                    System.Windows.Forms.Application.Run(new SetupForm(0));
+                    MessageBox.Show("Прво инсталирајте ја Windows апликацијата.", "Galsavio Connect", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    Application.Run(new SetupForm(0));
                 }
-                else System.Windows.Forms.Application.Run(new SetupForm(2, true, true));
+                else Application.Run(new SetupForm(2, true, true));
                 return 0;
             }
             else if (args.Length == 3 && (args[0] == "--snapshot" || args[0] == "--snapshot-basic" || args[0] == "--snapshot-upgrade"))
@@ -90,15 +90,15 @@ namespace GalraVan
                     // windows captured by BitBlt/CopyFromScreen.
                     form.ShowInTaskbar = false;
                     form.StartPosition = FormStartPosition.Manual;
-                    form.Location = new System.Drawing.Point(-30000, -30000);
+                    form.Location = new Point(-30000, -30000);
                     form.Show();
                     // Processes pending messages so the shown form is laid out before DrawToBitmap
                     // renders the whole window into a bitmap of its outer size; any exception in
                     // this mode exits 8.
-                    System.Windows.Forms.Application.DoEvents();
-                    using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(form.Width, form.Height))
+                    Application.DoEvents();
+                    using (Bitmap bitmap = new Bitmap(form.Width, form.Height))
                     {
-                        form.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height));
+                        form.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
                         FormSnapshot.DrawChildren(form, bitmap);
                         bitmap.Save(args[2]);
                     }
@@ -108,7 +108,7 @@ namespace GalraVan
                 catch { return 8; }
             }
             // No recognized mode: run the normal wizard from the welcome page.
-            System.Windows.Forms.Application.Run(new SetupForm(0));
+            Application.Run(new SetupForm(0));
             return 0;
         }
     }

@@ -8,11 +8,11 @@
  * goes back before it.
  */
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
 using System.IO;
+using System.Text;
 using System.Windows.Forms;
 
 namespace GalraVan
@@ -96,7 +96,7 @@ namespace GalraVan
             Font = new Font("Segoe UI", 9F);
             // Uses the icon embedded in the running executable, falling back to the generic
             // application icon.
-            Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath) ?? SystemIcons.Application;
+            Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application;
 
             // Upgrade mode pre-satisfies the welcome gate, and desktopInstalled there reflects
             // whether the main executable already exists rather than an install done in this
@@ -321,7 +321,7 @@ namespace GalraVan
                 permissionGranted = connectorInstalled && PhoneTools.HasSmsPermission(Payload.AdbPath(installRoot), phone);
                 // A granted permission also writes a marker file holding the local time in the
                 // sortable "s" format; InstallConnector and CheckPermission write the same marker.
-                if (permissionGranted) File.WriteAllText(Payload.SmsSetupMarkerPath(installRoot), DateTime.Now.ToString("s"), System.Text.Encoding.UTF8);
+                if (permissionGranted) File.WriteAllText(Payload.SmsSetupMarkerPath(installRoot), DateTime.Now.ToString("s"), Encoding.UTF8);
                 ShowStep();
             }
             catch (Exception ex)
@@ -370,7 +370,7 @@ namespace GalraVan
                 // Permission is checked immediately, since it may already be granted; otherwise
                 // the user approves on the phone and then uses the check button.
                 permissionGranted = PhoneTools.HasSmsPermission(Payload.AdbPath(installRoot), phone);
-                if (permissionGranted) File.WriteAllText(Payload.SmsSetupMarkerPath(installRoot), DateTime.Now.ToString("s"), System.Text.Encoding.UTF8);
+                if (permissionGranted) File.WriteAllText(Payload.SmsSetupMarkerPath(installRoot), DateTime.Now.ToString("s"), Encoding.UTF8);
                 ShowStep();
             }
             catch (Exception ex)
@@ -391,7 +391,7 @@ namespace GalraVan
             try
             {
                 permissionGranted = PhoneTools.HasSmsPermission(Payload.AdbPath(installRoot), phone);
-                if (permissionGranted) File.WriteAllText(Payload.SmsSetupMarkerPath(installRoot), DateTime.Now.ToString("s"), System.Text.Encoding.UTF8);
+                if (permissionGranted) File.WriteAllText(Payload.SmsSetupMarkerPath(installRoot), DateTime.Now.ToString("s"), Encoding.UTF8);
                 // The page is rebuilt before the hint box appears, so the updated status is
                 // already visible behind it.
                 ShowStep();
