@@ -34,13 +34,13 @@ internal sealed class UninstallForm : Form {
         Text = "Galsavio Connect — Деинсталација"; Width = 680; Height = 470; MinimumSize = new Size(680,470); MaximumSize = new Size(680,470);
         StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox=false; BackColor=Paper; ForeColor=Color.FromArgb(23,22,41); Font=new Font("Segoe UI",9F);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application;
-        Label h=new Label{Text="GALSAVIO CONNECT",Left=30,Top=24,Width=610,Height=24,ForeColor=Purple,Font=new Font("Segoe UI",10,FontStyle.Bold)};
-        Label t=new Label{Text="Деинсталација",Left=30,Top=52,Width=610,Height=42,ForeColor=Dark,Font=new Font("Segoe UI",22,FontStyle.Bold)};
-        Label msg1=new Label{Text="Ќе бидат отстранети Windows апликацијата, USB алатките и кратенките. Android конекторот се отстранува посебно од Settings → Apps на телефонот.",Left=30,Top=115,Width=610,Height=66};
-        Label msg2=new Label{Text="Стандардно, лиценцата и зачуваните поставувања остануваат на компјутерот за полесна повторна инсталација.",Left=30,Top=195,Width=610,Height=52,BackColor=Color.FromArgb(255,253,252),Padding=new Padding(12)};
+        Label brand=new Label{Text="GALSAVIO CONNECT",Left=30,Top=24,Width=610,Height=24,ForeColor=Purple,Font=new Font("Segoe UI",10,FontStyle.Bold)};
+        Label title=new Label{Text="Деинсталација",Left=30,Top=52,Width=610,Height=42,ForeColor=Dark,Font=new Font("Segoe UI",22,FontStyle.Bold)};
+        Label removedText=new Label{Text="Ќе бидат отстранети Windows апликацијата, USB алатките и кратенките. Android конекторот се отстранува посебно од Settings → Apps на телефонот.",Left=30,Top=115,Width=610,Height=66};
+        Label keptText=new Label{Text="Стандардно, лиценцата и зачуваните поставувања остануваат на компјутерот за полесна повторна инсталација.",Left=30,Top=195,Width=610,Height=52,BackColor=Color.FromArgb(255,253,252),Padding=new Padding(12)};
         removeData.Text="Избриши ја и лиценцата и зачуваните поставувања"; removeData.SetBounds(32,270,590,32); removeData.ForeColor=Dark;
         var remove=MakeButton("Деинсталирај",350,Pink,Dark); var cancel=MakeButton("Откажи",480,Dark,Color.White);
-        remove.Click += StartRemoval; cancel.Click += (s,e)=>Close(); Controls.AddRange(new Control[]{h,t,msg1,msg2,removeData,remove,cancel});
+        remove.Click += StartRemoval; cancel.Click += (s,e)=>Close(); Controls.AddRange(new Control[]{brand,title,removedText,keptText,removeData,remove,cancel});
     }
     private static Button MakeButton(string text,int left,Color background,Color foreground) {
         var b=new Button{Text=text,Left=left,Top=340,Width=125,Height=38,BackColor=background,ForeColor=foreground,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",9,FontStyle.Bold)};
