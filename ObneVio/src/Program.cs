@@ -51,10 +51,10 @@ namespace ObneVio
             {
                 try
                 {
-                    // The stub reader answers every call with only "ok" set to true, so the form
+                    // The stub engine answers every call with only "ok" set to true, so the form
                     // can be built without any real account or network.
-                    Func<string, string, Task<Dictionary<string, object>>> identityReader = (u, p) => Task.FromResult(new Dictionary<string, object>{{"ok", true}});
-                    using (var form = new SmsInvitationForm(identityReader, () => { }, "Тест", false))
+                    Func<string, string, Task<Dictionary<string, object>>> stubEngine = (command, password) => Task.FromResult(new Dictionary<string, object>{{"ok", true}});
+                    using (var form = new SmsInvitationForm(stubEngine, () => { }, "Тест", false))
                         return form.MultiSelectSelfTest() ? 0 : 10;
                 }
                 catch { return 11; }
@@ -63,8 +63,8 @@ namespace ObneVio
             {
                 try
                 {
-                    Func<string, string, Task<Dictionary<string, object>>> identityReader = (u, p) => Task.FromResult(new Dictionary<string, object>{{"ok", true}});
-                    using (var form = new SmsInvitationForm(identityReader, () => { }, "Тест", false))
+                    Func<string, string, Task<Dictionary<string, object>>> stubEngine = (command, password) => Task.FromResult(new Dictionary<string, object>{{"ok", true}});
+                    using (var form = new SmsInvitationForm(stubEngine, () => { }, "Тест", false))
                         return form.SearchSortSelectAllSelfTest() ? 0 : 12;
                 }
                 catch { return 13; }
